@@ -88,7 +88,7 @@ namespace Velrinex.Excel.Ribbon
                         // block ends.
                         var clone = new Bitmap(original);
                         original.Dispose();
-                        var picture = PictureConverter.ImageToPictureDisp(clone);
+                        var picture = PictureDispHelper.GetIPictureDisp(clone);
                         _cache[imageName] = picture;
                         return picture;
                     }

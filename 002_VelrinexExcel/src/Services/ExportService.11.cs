@@ -4,8 +4,6 @@ using System.Runtime.InteropServices;
 using Excel = Microsoft.Office.Interop.Excel;
 using PowerPoint = Microsoft.Office.Interop.PowerPoint;
 using Velrinex.Core.Models;
-using Velrinex.Core.Services;
-using Velrinex.Excel.Forms;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 

@@ -1,13 +1,9 @@
 using System.Linq;
 using System.Windows.Forms;
-using ExcelDna.Integration;
 using Excel = Microsoft.Office.Interop.Excel;
 using Velrinex.Excel.Services;
-using Velrinex.Core.Converters;
 using Velrinex.Core.Models;
-using Velrinex.Core.Helpers;
 using Newtonsoft.Json;
-using Velrinex.Excel.Forms;
 
 
 

@@ -2,8 +2,6 @@ using System;
 using System.Linq;
 using Microsoft.Office.Interop.Excel;
 using Velrinex.Core.Models;
-using Velrinex.Core.Diagram;
-using Velrinex.Excel.UI;
 using System.Windows.Forms;
 using Velrinex.Core;
 

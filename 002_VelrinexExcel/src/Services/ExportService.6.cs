@@ -4,7 +4,6 @@ using System.Windows.Forms;
 using Microsoft.Office.Interop.Excel;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Velrinex.Core.Services;
 
 namespace Velrinex.Excel.Services
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
-using Velrinex.Core.Services;
 using Newtonsoft.Json;
 
 namespace Velrinex.Excel.Services
@@ -18,7 +17,7 @@ namespace Velrinex.Excel.Services
         /// </summary>
         private void PasteChartToPowerPoint(Dictionary<string, string> linkMeta)
         {
-            var pptApp = GetPowerPointApp();
+            dynamic pptApp = GetPowerPointApp();
             if (pptApp == null) return;
             try
             {

@@ -2,10 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
-using Excel = Microsoft.Office.Interop.Excel;
 
 namespace Velrinex.Excel.Services
 {
+    using Excel = Microsoft.Office.Interop.Excel;
     /// <summary>
     /// Advanced search and replace service with regex and multi-sheet support
     /// </summary>

@@ -1,10 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
-using Excel = Microsoft.Office.Interop.Excel;
 
 namespace Velrinex.Excel.Services
 {
+    using Excel = Microsoft.Office.Interop.Excel;
     public partial class SuperFindService
     {
         /// <summary>

@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
-using Excel = Microsoft.Office.Interop.Excel;
 
 namespace Velrinex.Excel.Services
 {
+    using Excel = Microsoft.Office.Interop.Excel;
     /// Service class that provides the advanced logic for the SuperFind feature categories.
     public partial class SuperFindService
     {

@@ -164,7 +164,7 @@ namespace Velrinex.Excel.Services
 
             Dictionary<CellKey, long> metric = directCounts.ToDictionary(kv => kv.Key, kv => (long)kv.Value);
             string note = null;
-            if (Metric != DependencyMetric.DirectDependents)
+            if (Metric != DependencyMetric.Direct)
             {
                 Dictionary<CellKey, long> reach = TryComputeReach(sheets, formulaCells, progress, out note);
                 // A null reach means too large, circular or failed. The note explains why, and is
