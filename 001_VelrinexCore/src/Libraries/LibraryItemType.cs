@@ -17,6 +17,10 @@ namespace Velrinex.Core.Libraries
         /// Tombstone marks an entry rather than a usable template, so code listing usable items
         /// must skip it.
         /// </summary>
-        Tombstone
+        Tombstone,
+        /// <summary>
+        /// An entry of the shape library, kept as a slide of the personal library deck.
+        /// </summary>
+        Library
     }
 }
