@@ -78,12 +78,17 @@ namespace Microsoft.Office.Interop.Excel
         /// <summary>Adds a shape named "Kind N" with the next id.</summary>
         internal Shape Add(MsoShapeType type, string kind, double left, double top, double width, double height)
         {
-            _lastId++;
+            string name;
+            do
+            {
+                name = kind + " " + (++_lastId).ToString(CultureInfo.InvariantCulture);
+            }
+            while (Items.Any(x => string.Equals(x.Name, name, StringComparison.OrdinalIgnoreCase)));
             var s = new Shape
             {
                 Owner = this,
                 Type = type,
-                Name = kind + " " + _lastId.ToString(CultureInfo.InvariantCulture),
+                Name = name,
                 LeftValue = left,
                 TopValue = top,
                 WidthValue = width,
