@@ -120,26 +120,6 @@ namespace Microsoft.Office.Interop.Excel
             return ((Worksheet)ActiveSheet).GetRange(c1, c2);
         });
 
-        /// <summary>The union of ranges on one sheet.</summary>
-        public Range Union(Range Arg1, Range Arg2, params object[] more)
-        {
-            var areas = new List<Rect>(Arg1.AreaList);
-            areas.AddRange(Arg2.AreaList);
-            foreach (var m in more) if (m is Range r) areas.AddRange(r.AreaList);
-            return new Range(Arg1.Sheet, areas);
-        }
-
-        /// <summary>The overlap of two ranges, or null.</summary>
-        public Range Intersect(Range Arg1, Range Arg2, params object[] more)
-        {
-            if (Arg1.Sheet != Arg2.Sheet) return null;
-            var result = new List<Rect>();
-            foreach (var a in Arg1.AreaList)
-                foreach (var b in Arg2.AreaList)
-                    if (a.Intersects(b)) result.Add(new Rect(Math.Max(a.R1, b.R1), Math.Max(a.C1, b.C1), Math.Min(a.R2, b.R2), Math.Min(a.C2, b.C2)));
-            return result.Count == 0 ? null : new Range(Arg1.Sheet, result);
-        }
-
         public void Calculate() { }
 
         /// <summary>Closes everything and stops being the running application.</summary>

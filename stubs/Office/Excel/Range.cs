@@ -545,6 +545,11 @@ namespace Microsoft.Office.Interop.Excel
         }
 
         /// <summary>Adds a note to the first cell; fails if it has one (as Excel does).</summary>
+        /// <summary>No dynamic arrays here: null.</summary>
+        public Range SpillRange => null;
+        /// <summary>No threaded comments here (notes only): null.</summary>
+        public dynamic CommentThreaded => null;
+
         public Comment AddComment(object Text = null)
         {
             var cell = Sheet.GetCell(First.R1, First.C1, true);

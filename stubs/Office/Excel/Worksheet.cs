@@ -356,6 +356,9 @@ namespace Microsoft.Office.Interop.Excel
             return all.Item(Index);
         }
 
+        /// <summary>Sparkline groups: the stand-in keeps none.</summary>
+        public SparklineGroups SparklineGroups { get; } = new SparklineGroups();
+
         public void Calculate() { }
 
         dynamic _Worksheet.ChartObjects(object Index) => ((dynamic)this).ChartObjects(Index);
@@ -522,5 +525,22 @@ namespace Microsoft.Office.Interop.Excel
         public int Count => _sheet.Queries.Count;
         public QueryTable this[object Index] => Index is string s ? _sheet.Queries.First(q => q.Name == s) : _sheet.Queries[Convert.ToInt32(Index) - 1];
         public IEnumerator GetEnumerator() => _sheet.Queries.ToList().GetEnumerator();
+    }
+
+    /// <summary>An empty sparkline-group collection (Count 0, Item[i]).</summary>
+    public class SparklineGroups : IEnumerable
+    {
+        private readonly List<object> _groups = new List<object>();
+        public int Count => _groups.Count;
+        public ItemIndexer Item => new ItemIndexer(_groups);
+        public IEnumerator GetEnumerator() => _groups.GetEnumerator();
+    }
+
+    /// <summary>Item[i] from 1 over a list.</summary>
+    public sealed class ItemIndexer
+    {
+        private readonly IList<object> _items;
+        internal ItemIndexer(IList<object> items) { _items = items; }
+        public dynamic this[object Index] => _items[Convert.ToInt32(Index) - 1];
     }
 }
