@@ -12,21 +12,21 @@ namespace Velrinex.Core.AI
     /// <summary>
     /// Review effort level for AI requests.
     /// </summary>
-    public enum AiReviewEffort { Default, Low, Medium, High, ExtraHigh, Max, Minimal }
+    public enum AiReviewEffort { Default, Low, Medium, High, ExtraHigh, Max, Minimal, Off = Default }
 
     /// <summary>
     /// AI processing mode.
     /// </summary>
-    public enum AiProcessingMode { Standard, Batch, Flex, Fast }
+    public enum AiProcessingMode { Standard, Batch, Flex, Fast, Priority = Fast }
 
     /// <summary>AI provider identifier</summary>
-    public enum AiProvider { Anthropic, OpenAI, Gemini, Local }
+    public enum AiProvider { Anthropic, OpenAI, Gemini, Local, LocalOpenAiCompatible = Local }
 
     /// <summary>Confidence bucket for AI findings.</summary>
     public enum AiFindingDisposition { Other, Confirmed, Possible }
 
     /// <summary>Disposition bucket used by AI metric-conflict reports.</summary>
-    public enum AiMetricConflictDisposition { Confirmed, Possible }
+    public enum AiMetricConflictDisposition { Confirmed, Possible, MissingContext = Possible }
 
     /// <summary>
     /// Values are explicit, so stored or compared numbers stay fixed if members are reordered;
@@ -47,6 +47,7 @@ namespace Velrinex.Core.AI
     internal enum LocalStructuredOutputMode
     {
         StrictSchema = 0,
+        JsonSchema = StrictSchema,
         JsonObject = 1,
         /// <summary>
         /// PromptOnly relies on the prompt alone to shape the reply, so replies in this mode need
