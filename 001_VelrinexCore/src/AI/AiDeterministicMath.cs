@@ -27,6 +27,7 @@ namespace Velrinex.Core.AI
         private static readonly Regex ShareRegex = new Regex(@"\b(?:share|mix|ownership|split|allocation|breakdown|composition|stake|weight(?:ing)?)s?\b|% of|of total", RegexOptions.IgnoreCase | RegexOptions.Compiled);
         private static readonly Regex NotShareRegex = new Regex(@"growth|margin|yoy|change|cagr|irr|return|yield|rate|market", RegexOptions.IgnoreCase | RegexOptions.Compiled);
         private static readonly Regex GrowthLabelRegex = new Regex(@"growth|\byoy\b|y/y|% change|\bchg\b|cagr|Δ", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+        private static readonly Regex GrowthWordsRegex = new Regex(@"growth|\byoy\b|y/y|change|\bchg\b|\brate\b|annual|\bin\b|%", RegexOptions.IgnoreCase | RegexOptions.Compiled);
         private static readonly Regex YearRegex = new Regex(@"^(?:(?:FY|CY)\s*'?(?<y>\d{2}|\d{4})|(?<y>(?:19|20)\d{2}))\s*[AEPB]?$", RegexOptions.IgnoreCase | RegexOptions.Compiled);
         private static readonly Regex FourDigitYearRegex = new Regex(@"\b(?:19|20)\d{2}\b", RegexOptions.Compiled);
 
@@ -35,6 +36,10 @@ namespace Velrinex.Core.AI
             @"\bfrom\s+(?<a>" + Value + @")(?:\s+in\s+(?<y1>(?:FY|CY)?\s*'?\d{2,4}[AEP]?))?\s+to\s+(?<b>" + Value + @")(?:\s+in\s+(?<y2>(?:FY|CY)?\s*'?\d{2,4}[AEP]?))?",
             RegexOptions.IgnoreCase | RegexOptions.Compiled);
         private static readonly Regex PercentRegex = new Regex(@"[-+−]?\d+(?:\.\d+)?\s?%", RegexOptions.Compiled);
+        private static readonly Regex AnnualRegex = new Regex(@"\bcagr\b|annual|per year|a year|p\.a\.", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+        private static readonly Regex FillerRegex = new Regex(
+            @"^(?:[\s,()+\-−:]|\b(?:a|an|or|up|down|by|of|at|representing|reflecting|implying|cagr|growth|yoy|annual(?:ly)?|p\.a\.|per|year|increase|decrease|decline|i\.e\.)\b)*$",
+            RegexOptions.IgnoreCase | RegexOptions.Compiled);
         private static readonly Regex GrowthWordRegex = new Regex(@"\b(?:grew|grow(?:s|th|ing)?|increas\w*|ros[ee]|declin\w*|decreas\w*|fell|cagr)\b", RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
         /// <summary>
@@ -99,7 +104,9 @@ namespace Velrinex.Core.AI
                         allRows.Add(part);
                     }
                     string label = (cell(rows[r], 0) + " (" + columnName(c) + ")").Trim();
-                    CheckSum(found, slide, source + ", row " + (r + 1), label, total, sinceLast, allRows, subtotals.Concat(sinceLast).ToList());
+                    var readings = new List<List<Figure>> { allRows, subtotals.Concat(sinceLast).ToList() };
+                    for (int n = 2; n < sinceLast.Count; n++) readings.Add(sinceLast.Skip(sinceLast.Count - n).ToList());
+                    CheckSum(found, slide, source + ", row " + (r + 1), label, total, sinceLast, readings.ToArray());
                 }
             }
 
@@ -122,7 +129,7 @@ namespace Velrinex.Core.AI
             for (int c = 1; c < header.Length; c++)
             {
                 if (!ShareRegex.IsMatch(header[c]) || NotShareRegex.IsMatch(header[c])) continue;
-                if (rows.Skip(first).Any(r => IsTotalLabel(cell(r, 0)))) continue;
+                if (rows.Skip(first).Any(r => IsTotalLabel(cell(r, 0)) || YearOf(cell(r, 0), out _))) continue;
                 CheckShares(found, slide, source + ", " + header[c], header[c], rows.Skip(first).Select(r => cell(r, c)).ToList());
             }
 
@@ -160,11 +167,19 @@ namespace Velrinex.Core.AI
                 string label = cell(rows[r], 0);
                 if (!GrowthLabelRegex.IsMatch(label) || label.IndexOf("cagr", StringComparison.OrdinalIgnoreCase) >= 0) continue;
                 string[] values = rows[r - 1];
+                // "Revenue growth" must sit under a revenue row; a bare "% growth" measures the row above.
+                string[] named = Words(GrowthWordsRegex.Replace(label, " "));
+                if (named.Length > 0 && !named.Intersect(Words(cell(values, 0))).Any()) continue;
                 for (int c = 2; c < width; c++)
                     CheckGrowth(found, slide, source + ", row " + (r + 1) + " " + (c < header.Length && header[c].Length > 0 ? header[c] : "column " + (c + 1)),
                         (cell(values, 0) + " " + label + " " + (c < header.Length ? header[c] : "")).Trim(),
                         cell(values, c - 1), cell(values, c), 1, cell(rows[r], c));
             }
+        }
+
+        private static string[] Words(string text)
+        {
+            return Regex.Split(text.ToLowerInvariant(), @"[^a-z]+").Where(w => w.Length > 1).ToArray();
         }
 
         private static bool IsHeader(string[] row)
@@ -194,7 +209,10 @@ namespace Velrinex.Core.AI
         {
             string context = chartTitle + " " + series;
             if (!ShareRegex.IsMatch(context) || NotShareRegex.IsMatch(context)) return;
-            List<string> values = PointSplitRegex.Split(points).Select(p => p.Substring(p.LastIndexOf('=') + 1).Trim()).ToList();
+            string[] pairs = PointSplitRegex.Split(points);
+            // A series over periods is one share through time, not a breakdown.
+            if (pairs.Any(p => YearOf(p.Substring(0, Math.Max(0, p.LastIndexOf('='))), out _))) return;
+            List<string> values = pairs.Select(p => p.Substring(p.LastIndexOf('=') + 1).Trim()).ToList();
             string label = string.IsNullOrWhiteSpace(chartTitle) ? series : chartTitle + " - " + series;
             CheckShares(found, slide, "chart series '" + series + "'", label, values);
         }
@@ -202,31 +220,26 @@ namespace Velrinex.Core.AI
         private static void CheckText(Dictionary<string, AiMetricConflict> found, int slide, string line)
         {
             if (line.StartsWith("TITLE: ", StringComparison.Ordinal)) line = line.Substring(7);
-            if (ShareRegex.IsMatch(line) && !NotShareRegex.IsMatch(line))
-            {
-                List<string> percents = PercentRegex.Matches(line).Cast<Match>().Select(p => p.Value).ToList();
-                if (percents.Count >= 3) CheckShares(found, slide, "text", Shorten(line), percents);
-            }
-
             if (!GrowthWordRegex.IsMatch(line)) return;
             // "from 2020 to 2024" is a period, not a pair of values; the first pair of figures counts.
             Match m = FromToRegex.Matches(line).Cast<Match>()
                 .FirstOrDefault(x => Figure.TryRead(x.Groups["a"].Value, out _) && Figure.TryRead(x.Groups["b"].Value, out _));
             if (m == null) return;
-            // The stated rate is the first percentage outside the from/to span.
-            Match stated = PercentRegex.Matches(line).Cast<Match>()
-                .FirstOrDefault(p => p.Index + p.Length <= m.Index || p.Index >= m.Index + m.Length);
+            // The stated rate is a percentage joined to the from/to span by filler words only
+            // ("grew 15% from", "to $120m, a 10% CAGR"), so a rate of another metric is not taken.
+            Match stated = PercentRegex.Matches(line).Cast<Match>().FirstOrDefault(p =>
+                (p.Index + p.Length <= m.Index && FillerRegex.IsMatch(line.Substring(p.Index + p.Length, m.Index - p.Index - p.Length))) ||
+                (p.Index >= m.Index + m.Length && FillerRegex.IsMatch(line.Substring(m.Index + m.Length, p.Index - m.Index - m.Length))));
             if (stated == null) return;
-            int periods = 1;
-            if (Regex.IsMatch(line, @"\bcagr\b", RegexOptions.IgnoreCase))
-            {
-                List<int> years = new List<int>();
-                if (YearOf(m.Groups["y1"].Value, out int y1) && YearOf(m.Groups["y2"].Value, out int y2)) years.AddRange(new[] { y1, y2 });
-                else years.AddRange(FourDigitYearRegex.Matches(line).Cast<Match>().Select(y => int.Parse(y.Value, CultureInfo.InvariantCulture)).Distinct().Take(2));
-                if (years.Count < 2 || years[1] == years[0]) return;
-                periods = Math.Abs(years[1] - years[0]);
-            }
-            CheckGrowth(found, slide, "text", Shorten(line), m.Groups["a"].Value, m.Groups["b"].Value, periods, stated.Value.Replace("−", "-"));
+            List<int> years = new List<int>();
+            if (YearOf(m.Groups["y1"].Value, out int y1) && YearOf(m.Groups["y2"].Value, out int y2)) years.AddRange(new[] { y1, y2 });
+            else years.AddRange(FourDigitYearRegex.Matches(line).Cast<Match>().Select(y => int.Parse(y.Value, CultureInfo.InvariantCulture)).Distinct().Take(2));
+            int span = years.Count == 2 ? Math.Abs(years[1] - years[0]) : 0;
+            bool annual = AnnualRegex.IsMatch(line);
+            if (annual && span == 0) return;
+            // A rate over several years is read as annual when the line says so, else either way.
+            CheckGrowth(found, slide, "text", Shorten(line), m.Groups["a"].Value, m.Groups["b"].Value,
+                annual ? span : 1, stated.Value.Replace("−", "-"), span > 1 && !annual ? span : 0);
         }
 
         // ---------------------------------------------------------------- the three checks
@@ -234,7 +247,7 @@ namespace Velrinex.Core.AI
         /// <summary>
         /// Reports the total when it equals none of the candidate sums. The first candidate must
         /// have two or more parts; the others are alternative readings (all rows, subtotals plus
-        /// loose rows) that also tie a total out. A percentage total other than 100% is an
+        /// loose rows, only the last few rows above the total) that also tie a total out. A percentage total other than 100% is an
         /// average or a margin, not a sum, and is skipped.
         /// </summary>
         private static void CheckSum(Dictionary<string, AiMetricConflict> found, int slide, string source, string label,
@@ -272,22 +285,28 @@ namespace Velrinex.Core.AI
         /// start and end values, taking the rounding range of all three figures.
         /// </summary>
         private static void CheckGrowth(Dictionary<string, AiMetricConflict> found, int slide, string source, string label,
-            string startText, string endText, int periods, string statedText)
+            string startText, string endText, int periods, string statedText, int otherPeriods = 0)
         {
             if (!Figure.TryRead(startText, out Figure start) || !Figure.TryRead(endText, out Figure end) ||
                 !Figure.TryRead(statedText, out Figure stated)) return;
             if (start.Percent || end.Percent || !stated.Percent || start.Number <= 0 || end.Number <= 0) return;
+            if (Fits(start, end, stated, periods) || (otherPeriods > 0 && Fits(start, end, stated, otherPeriods))) return;
+            double implied = (Math.Pow(end.Number / start.Number, 1.0 / periods) - 1) * 100;
+            string kind = periods > 1 ? periods.ToString(CultureInfo.InvariantCulture) + "-year CAGR" : "growth";
+            Add(found, slide, "growth", source, label, stated.Raw, label,
+                implied.ToString("0.0", CultureInfo.InvariantCulture) + "%", kind + " implied by " + start.Raw + " to " + end.Raw, source);
+        }
+
+        private static bool Fits(Figure start, Figure end, Figure stated, int periods)
+        {
             Func<double, double, double> rate = (a, b) => (Math.Pow(b / a, 1.0 / periods) - 1) * 100;
             double low = rate(start.Number + start.Tolerance / 2, Math.Max(1e-12, end.Number - end.Tolerance / 2));
             double high = rate(Math.Max(1e-12, start.Number - start.Tolerance / 2), end.Number + end.Tolerance / 2);
             // Only the size is compared: a decline may be written with or without its minus sign.
             double least = low <= 0 && high >= 0 ? 0 : Math.Min(Math.Abs(low), Math.Abs(high));
             double most = Math.Max(Math.Abs(low), Math.Abs(high));
-            double s = Math.Abs(stated.Number), implied = rate(start.Number, end.Number);
-            if (s >= least - stated.Tolerance && s <= most + stated.Tolerance) return;
-            string kind = periods > 1 ? periods.ToString(CultureInfo.InvariantCulture) + "-year CAGR" : "growth";
-            Add(found, slide, "growth", source, label, stated.Raw, label,
-                implied.ToString("0.0", CultureInfo.InvariantCulture) + "%", kind + " implied by " + start.Raw + " to " + end.Raw, source);
+            double s = Math.Abs(stated.Number);
+            return s >= least - stated.Tolerance && s <= most + stated.Tolerance;
         }
 
         private static bool Ties(Figure total, List<Figure> parts)
