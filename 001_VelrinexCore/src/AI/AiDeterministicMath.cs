@@ -22,6 +22,7 @@ namespace Velrinex.Core.AI
         private static readonly Regex PointSplitRegex = new Regex(@"(?<!\\) \| ", RegexOptions.Compiled);
 
         private static readonly Regex TotalLabelRegex = new Regex(@"^\s*(?:grand\s+|sub-?\s*)?total\b|\btotal\s*$|^\s*sum\b", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+        private static readonly Regex TotalColumnRegex = new Regex(@"^\s*(?:grand\s+)?(?:total|sum)\s*(?:\(.*\))?\s*$", RegexOptions.IgnoreCase | RegexOptions.Compiled);
         private static readonly Regex NotATotalRegex = new Regex(@"addressable|return|%|\bof total\b|\bper\b|/|change|growth|cagr|average|avg", RegexOptions.IgnoreCase | RegexOptions.Compiled);
         private static readonly Regex SubtractRegex = new Regex(@"^\s*(?:less\b|minus\b|\(-\)|-\s)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
         private static readonly Regex ShareRegex = new Regex(@"\b(?:share|mix|ownership|split|allocation|breakdown|composition|stake|weight(?:ing)?)s?\b|% of|of total", RegexOptions.IgnoreCase | RegexOptions.Compiled);
@@ -110,15 +111,16 @@ namespace Velrinex.Core.AI
                 }
             }
 
-            // Total columns against the columns to their left, row by row.
+            // Total columns against the columns to their left, row by row. Only a plain "Total"
+            // column counts: a "Total assets" column is a metric of its own.
             for (int c = 2; c < header.Length; c++)
             {
-                if (!IsTotalLabel(header[c])) continue;
+                if (!TotalColumnRegex.IsMatch(header[c])) continue;
                 for (int r = first; r < rows.Count; r++)
                 {
                     if (!Figure.TryRead(cell(rows[r], c), out Figure total)) continue;
                     var parts = new List<Figure>();
-                    for (int k = c - 1; k >= 1 && !IsTotalLabel(header[k]); k--)
+                    for (int k = c - 1; k >= 1 && !TotalColumnRegex.IsMatch(header[k]); k--)
                         if (Figure.TryRead(cell(rows[r], k), out Figure part) && part.Percent == total.Percent) parts.Add(part);
                     string label = (cell(rows[r], 0) + " (" + header[c] + ")").Trim();
                     CheckSum(found, slide, source + ", row " + (r + 1), label, total, parts);
@@ -247,8 +249,8 @@ namespace Velrinex.Core.AI
         /// <summary>
         /// Reports the total when it equals none of the candidate sums. The first candidate must
         /// have two or more parts; the others are alternative readings (all rows, subtotals plus
-        /// loose rows, only the last few rows above the total) that also tie a total out. A percentage total other than 100% is an
-        /// average or a margin, not a sum, and is skipped.
+        /// loose rows, only the last few rows above the total) that also tie a total out. A
+        /// percentage total other than 100% is an average or a margin, not a sum, and is skipped.
         /// </summary>
         private static void CheckSum(Dictionary<string, AiMetricConflict> found, int slide, string source, string label,
             Figure total, List<Figure> parts, params List<Figure>[] alternatives)
@@ -258,6 +260,9 @@ namespace Velrinex.Core.AI
             foreach (List<Figure> sum in new[] { parts }.Concat(alternatives))
                 if (sum.Count >= 2 && Ties(total, sum)) return;
             double computed = parts.Sum(p => p.Number);
+            // A sum far from the total means the rows above are not its components (a list of
+            // KPIs ending in "Total assets"), not a slip in the arithmetic.
+            if (Math.Abs(computed - total.Number) > Math.Abs(total.Number) / 2) return;
             Add(found, slide, "total", source, label, total.Raw, label,
                 Figure.Format(computed, total.Number != 0 ? total : parts[0]), "sum of " + parts.Count + " components", source);
         }
