@@ -260,9 +260,21 @@ namespace Microsoft.Office.Interop.Excel
             Sheet.RaiseChange(this);
         }
 
+        /// <summary>
+        /// Writes a formula. There is no calculation engine: the cell keeps its number (or error, or
+        /// true/false) as its value, and gets 0 when it had none, so that it reads as non-empty like
+        /// a calculated cell.
+        /// </summary>
+        internal static void SetFormula(CellData cell, string formula, bool array = false)
+        {
+            cell.Formula = formula;
+            cell.IsArray = array;
+            if (!(cell.Value is double || cell.Value is bool || cell.Value is int)) cell.Value = 0.0;
+        }
+
         internal static void SetCellValue(CellData cell, object v)
         {
-            if (v is string s && s.StartsWith("=") && s.Length > 1) { cell.Formula = s; cell.Value = null; return; }
+            if (v is string s && s.StartsWith("=") && s.Length > 1) { SetFormula(cell, s); return; }
             cell.Formula = null;
             cell.IsArray = false;
             cell.Value = Normalize(v);
@@ -317,7 +329,7 @@ namespace Microsoft.Office.Interop.Excel
             get => Read(FormulaOf);
             set => Write((object)value, (cell, v) =>
             {
-                if (v is string s && s.StartsWith("=") && s.Length > 1) { cell.Formula = s; cell.Value = null; cell.IsArray = false; }
+                if (v is string s && s.StartsWith("=") && s.Length > 1) SetFormula(cell, s);
                 else SetCellValue(cell, v);
             });
         }
@@ -333,7 +345,7 @@ namespace Microsoft.Office.Interop.Excel
         public dynamic FormulaArray
         {
             get => Sheet.GetCell(First.R1, First.C1, false)?.Formula;
-            set { ForEach(c => { c.Formula = (string)value; c.IsArray = true; c.Value = null; }); Sheet.RaiseChange(this); }
+            set { string f = (string)value; ForEach(c => SetFormula(c, f, true)); Sheet.RaiseChange(this); }
         }
 
         /// <summary>True when every cell has a formula, false when none, null when mixed.</summary>
@@ -745,7 +757,7 @@ namespace Microsoft.Office.Interop.Excel
                     if (s == null) { d.Value = null; d.Formula = null; continue; }
                     d.CopyFormatsFrom(s);
                     if (Type == XlAutoFillType.xlFillFormats) continue;
-                    if (!string.IsNullOrEmpty(s.Formula)) { d.Formula = FormulaShift.Shift(s.Formula, r - sr, c - sc); d.Value = null; }
+                    if (!string.IsNullOrEmpty(s.Formula)) { d.Value = s.Value; SetFormula(d, FormulaShift.Shift(s.Formula, r - sr, c - sc)); }
                     else d.Value = s.Value;
                 }
             Destination.Sheet.RaiseChange(Destination);

@@ -1,4 +1,5 @@
 // Stand-in for the Office object model (host code, not project code): the stand-in's own JSON form of a workbook.
+// A formula without "v" reads as 0 (no calculation engine).
 // Entry points: WorkbookDocument.Load(Workbook, string json) and WorkbookDocument.Save(Workbook) -> string.
 // The chart part hooks in per sheet through the partial methods ReadSheetObjects / WriteSheetObjects below.
 //
@@ -121,7 +122,7 @@ namespace Microsoft.Office.Interop.Excel
             if (!(t is JObject o))
             {
                 var v = Scalar(t);
-                if (v is string s && s.StartsWith("=") && s.Length > 1) cell.Formula = s;
+                if (v is string s && s.StartsWith("=") && s.Length > 1) Range.SetFormula(cell, s);
                 else if (v is string e && ErrorValues.TryParse(e, out int code)) cell.Value = code;
                 else cell.Value = v;
                 return;
@@ -129,7 +130,7 @@ namespace Microsoft.Office.Interop.Excel
             if (o["v"] != null) cell.Value = Scalar(o["v"]);
             if (o["date"] != null) cell.Value = DateTime.Parse((string)o["date"], CultureInfo.InvariantCulture);
             if (o["e"] != null && ErrorValues.TryParse((string)o["e"], out int err)) cell.Value = err;
-            if (o["f"] != null) cell.Formula = (string)o["f"];
+            if (o["f"] != null) { cell.Formula = (string)o["f"]; if (cell.Value == null && o["v"] == null) cell.Value = 0.0; }
             if (o["array"] != null) cell.IsArray = (bool)o["array"];
             if (o["nf"] != null) cell.NumberFormat = (string)o["nf"];
             if (o["font"] is JObject f)
