@@ -594,10 +594,22 @@ namespace Microsoft.Office.Interop.Excel
             return true;
         }
 
-        /// <summary>Inserts cells, shifting the others down (default) or right.</summary>
+        /// <summary>
+        /// Inserts cells, shifting the others down (default) or right. While copied cells are on the
+        /// clipboard (CutCopyMode set), inserts that many cells and pastes them, as Excel does.
+        /// </summary>
         public dynamic Insert(object Shift = null, object CopyOrigin = null)
         {
             var a = First;
+            var copied = StandInClipboard.Kind == ClipboardKind.Cells && Application != null && Application.CutCopyMode != 0 ? StandInClipboard.Cells : null;
+            if (copied != null)
+            {
+                a = new Rect(a.R1, a.C1, a.R1 + copied.Rows - 1, a.C1 + copied.Cols - 1);
+                bool downward = A1.IsMissing(Shift) || Convert.ToInt32(Shift) == (int)XlInsertShiftDirection.xlShiftDown;
+                if (downward) Sheet.ShiftRows(a.R1, a.Rows, a.C1, a.C2); else Sheet.ShiftColumns(a.C1, a.Cols, a.R1, a.R2);
+                copied.PasteInto(new Range(Sheet, a), XlPasteType.xlPasteAll, XlPasteSpecialOperation.xlPasteSpecialOperationNone, false, false);
+                return true;
+            }
             bool wholeRows = a.C1 == 1 && a.C2 == A1.MaxCols;
             bool down = A1.IsMissing(Shift) ? (wholeRows || a.Cols >= a.Rows) : Convert.ToInt32(Shift) == (int)XlInsertShiftDirection.xlShiftDown;
             if (down) Sheet.ShiftRows(a.R1, a.Rows, a.C1, a.C2);

@@ -326,10 +326,34 @@ namespace Microsoft.Office.Interop.Excel
             Range dest = Destination as Range;
             if (dest == null && Application?.Selection is Range sel && sel.Sheet == this) dest = sel;
             if (dest == null) dest = new Range(this, new Rect(1, 1, 1, 1));
-            if (StandInClipboard.Cells != null && StandInClipboard.Kind == ClipboardKind.Cells)
+            if (StandInClipboard.Cells != null && StandInClipboard.Kind == ClipboardKind.Cells && A1.Flag(Link, false) && StandInClipboard.Source is Range src)
+                PasteLinks(src, dest);
+            else if (StandInClipboard.Cells != null && StandInClipboard.Kind == ClipboardKind.Cells)
                 StandInClipboard.Cells.PasteInto(dest, XlPasteType.xlPasteAll, XlPasteSpecialOperation.xlPasteSpecialOperationNone, false, false);
             else
                 PasteObject(dest);
+        }
+
+        /// <summary>Paste Link: each cell gets a formula referring to its source cell ($A$1, Sheet!$A$1, [Book]Sheet!$A$1).</summary>
+        private void PasteLinks(Range source, Range dest)
+        {
+            var s = source.First;
+            string prefix = "";
+            if (source.Sheet.Workbook != Workbook) prefix = "[" + source.Sheet.Workbook?.Name + "]" + source.Sheet.Name;
+            else if (source.Sheet != this) prefix = source.Sheet.Name;
+            if (prefix != "")
+            {
+                bool plain = System.Text.RegularExpressions.Regex.IsMatch(prefix, @"^[\[\]A-Za-z0-9_.]+$");
+                prefix = (plain ? prefix : "'" + prefix.Replace("'", "''") + "'") + "!";
+            }
+            for (int r = 0; r < s.Rows; r++)
+                for (int c = 0; c < s.Cols; c++)
+                {
+                    var cell = GetCell(dest.First.R1 + r, dest.First.C1 + c, true);
+                    cell.Value = source.Sheet.GetCell(s.R1 + r, s.C1 + c, false)?.Value;
+                    Microsoft.Office.Interop.Excel.Range.SetFormula(cell, "=" + prefix + A1.Cell(s.R1 + r, s.C1 + c, true, true));
+                }
+            RaiseChange(new Range(this, new Rect(dest.First.R1, dest.First.C1, dest.First.R1 + s.Rows - 1, dest.First.C1 + s.Cols - 1)));
         }
 
         /// <summary>Pastes a picture or an object from the clipboard (stubs-chart hooks its shapes in here).</summary>
