@@ -501,21 +501,17 @@ namespace Microsoft.Office.Interop.Excel
             }
         }
 
-        /// <summary>Fits column widths to the text (about one point per character).</summary>
+        /// <summary>Fits column widths to the longest shown text (one width unit per character); empty columns keep theirs.</summary>
         public dynamic AutoFit()
         {
+            if (Mode == RangeMode.Rows) return true;
             foreach (var a in AreaList)
             {
-                if (Mode == RangeMode.Rows) continue;
-                for (int c = a.C1; c <= a.C2; c++)
+                var rows = Mode == RangeMode.Columns ? new Rect(1, a.C1, A1.MaxRows, a.C2) : a;
+                foreach (var col in Sheet.StoredPositionsIn(rows).GroupBy(p => p.c))
                 {
-                    int longest = 0;
-                    foreach (var p in Sheet.StoredPositionsIn(new Rect(1, c, A1.MaxRows, c)))
-                    {
-                        var cell = Sheet.GetCell(p.r, p.c, false);
-                        longest = Math.Max(longest, Format.Display(cell.Value, cell.NumberFormat).Length);
-                    }
-                    Sheet.ColumnWidths[c] = Math.Max(Worksheet.DefaultColumnWidth, longest + 1);
+                    int longest = col.Select(p => Sheet.GetCell(p.r, p.c, false)).Max(cell => Format.Display(cell.Value, cell.NumberFormat).Length);
+                    if (longest > 0) Sheet.ColumnWidths[col.Key] = Math.Max(1, longest + 1);
                 }
             }
             return true;
