@@ -55,7 +55,11 @@ namespace Microsoft.Office.Interop.Excel
             if (open != null) { open.Activate(); return open; }
             if (!File.Exists(full)) throw new COMException("Sorry, we couldn't find " + Filename + ".", unchecked((int)0x800A03EC));
             var wb = new Workbook(_app, Path.GetFileName(full), full);
-            WorkbookDocument.Load(wb, File.ReadAllText(full));
+            try { WorkbookDocument.Load(wb, File.ReadAllText(full)); }
+            catch (Newtonsoft.Json.JsonException e)
+            {
+                throw new COMException("Excel cannot open the file '" + Path.GetFileName(full) + "' because the file format or file extension is not valid (the stand-in reads its own JSON form): " + e.Message, unchecked((int)0x800A03EC));
+            }
             wb.ReadOnly = A1.Flag(ReadOnly, false);
             wb.Saved = true;
             List.Add(wb);
