@@ -34,5 +34,15 @@ namespace Velrinex.Tests
             Assert.Equal(Keys.None, KeyboardHookManager.ParseChord("^+"));
             Assert.Equal(Keys.None, KeyboardHookManager.ParseChord("^{NOSUCHKEY}"));
         }
+
+        [Fact]
+        public void EveryDefaultShortcut_IsAChordTheHookCanBind()
+        {
+            var shortcuts = new ShortcutManager(new Microsoft.Office.Interop.Excel.Application(), _ => { });
+
+            var unbindable = shortcuts.GetDefaults().Values.Where(s => KeyboardHookManager.ParseChord(s.Keys) == Keys.None).Select(s => s.Keys);
+
+            Assert.Empty(unbindable);
+        }
     }
 }
