@@ -7,7 +7,7 @@ namespace Velrinex.Excel.Services
     /// <summary>
     /// Formula dependency tracing: finds the cell references in formula text
     /// </summary>
-    public class FormulaAuditService
+    public partial class FormulaAuditService
     {
         private const int MaxColumn = 16384;     // XFD
         private const int MaxRow = 1048576;

@@ -379,5 +379,13 @@ namespace Microsoft.Office.Interop.Excel
         /// <summary>Shows the value.</summary>
         [JsonProperty]
         public bool ShowValue { get; set; }
+
+        /// <summary>Left edge in points within the chart area.</summary>
+        [JsonProperty]
+        public double Left { get; set; }
+
+        /// <summary>Top edge in points within the chart area.</summary>
+        [JsonProperty]
+        public double Top { get; set; }
     }
 }
