@@ -1350,7 +1350,7 @@ namespace Velrinex.Excel.Services
 
 
         /// <summary>
-        /// Right indent cycling (placeholder)
+        /// Right indent cycling
         /// </summary>
         public void CycleRightIndent(Range range)
         {
@@ -1359,6 +1359,15 @@ namespace Velrinex.Excel.Services
 
             try
             {
+                // Right indent is right alignment with an indent level. The "_rindent" suffix keeps
+                // this cycle apart from CycleIndent's left indent on the same address.
+                string cycleKey = GetCycleKey(range) + "_rindent";
+                int index = GetNextCycleIndex(cycleKey, 4); // 0-3 indent levels
+
+                range.HorizontalAlignment = XlHAlign.xlHAlignRight;
+                range.IndentLevel = index;
+
+                UpdateCycleState(cycleKey, index);
             }
             catch (Exception ex)
             {
@@ -1367,7 +1376,7 @@ namespace Velrinex.Excel.Services
         }
 
         /// <summary>
-        /// Directional border cycling (placeholder)
+        /// Directional border cycling
         /// </summary>
         public void CycleDirectionalBorder(Range range, XlBordersIndex direction)
         {
@@ -1376,6 +1385,27 @@ namespace Velrinex.Excel.Services
 
             try
             {
+                // Each edge keeps its own position (the edge's number is in the key): thin, thick,
+                // then none.
+                string cycleKey = GetCycleKey(range) + "_border" + (int)direction;
+                int index = GetNextCycleIndex(cycleKey, 3);
+
+                switch (index)
+                {
+                    case 0: // Thin
+                        range.Borders[direction].LineStyle = XlLineStyle.xlContinuous;
+                        range.Borders[direction].Weight = XlBorderWeight.xlThin;
+                        break;
+                    case 1: // Thick
+                        range.Borders[direction].LineStyle = XlLineStyle.xlContinuous;
+                        range.Borders[direction].Weight = XlBorderWeight.xlThick;
+                        break;
+                    case 2: // None
+                        range.Borders[direction].LineStyle = XlLineStyle.xlLineStyleNone;
+                        break;
+                }
+
+                UpdateCycleState(cycleKey, index);
             }
             catch (Exception ex)
             {
@@ -1384,7 +1414,7 @@ namespace Velrinex.Excel.Services
         }
 
         /// <summary>
-        /// Inside border cycling (placeholder)
+        /// Inside border cycling
         /// </summary>
         public void CycleInsideBorders(Range range)
         {
@@ -1393,6 +1423,32 @@ namespace Velrinex.Excel.Services
 
             try
             {
+                // Inside lines: all, horizontal only, vertical only, then none. A single cell has no
+                // inside lines, so nothing shows there.
+                string cycleKey = GetCycleKey(range) + "_inside";
+                int index = GetNextCycleIndex(cycleKey, 4);
+
+                switch (index)
+                {
+                    case 0: // All inside lines
+                        range.Borders[XlBordersIndex.xlInsideHorizontal].LineStyle = XlLineStyle.xlContinuous;
+                        range.Borders[XlBordersIndex.xlInsideVertical].LineStyle = XlLineStyle.xlContinuous;
+                        break;
+                    case 1: // Horizontal only
+                        range.Borders[XlBordersIndex.xlInsideHorizontal].LineStyle = XlLineStyle.xlContinuous;
+                        range.Borders[XlBordersIndex.xlInsideVertical].LineStyle = XlLineStyle.xlLineStyleNone;
+                        break;
+                    case 2: // Vertical only
+                        range.Borders[XlBordersIndex.xlInsideHorizontal].LineStyle = XlLineStyle.xlLineStyleNone;
+                        range.Borders[XlBordersIndex.xlInsideVertical].LineStyle = XlLineStyle.xlContinuous;
+                        break;
+                    case 3: // None
+                        range.Borders[XlBordersIndex.xlInsideHorizontal].LineStyle = XlLineStyle.xlLineStyleNone;
+                        range.Borders[XlBordersIndex.xlInsideVertical].LineStyle = XlLineStyle.xlLineStyleNone;
+                        break;
+                }
+
+                UpdateCycleState(cycleKey, index);
             }
             catch (Exception ex)
             {
@@ -1579,8 +1635,12 @@ namespace Velrinex.Excel.Services
             }
         }
 
+        // Formats taken by PaintbrushCapture, one per distinct captured cell format;
+        // PaintbrushApply cycles through them.
+        private readonly List<Dictionary<string, object>> _paintbrushFormats = new List<Dictionary<string, object>>();
+
         /// <summary>
-        /// Captures formatting for the paintbrush (placeholder)
+        /// Captures formatting for the paintbrush
         /// </summary>
         public void PaintbrushCapture(Range range)
         {
@@ -1589,6 +1649,30 @@ namespace Velrinex.Excel.Services
 
             try
             {
+                // Each distinct format among the selected cells becomes one step of the apply cycle,
+                // in the order the cells come.
+                _paintbrushFormats.Clear();
+                foreach (Range cell in range.Cells)
+                {
+                    var format = new Dictionary<string, object>
+                    {
+                        ["NumberFormat"] = cell.NumberFormat,
+                        ["FontName"] = cell.Font.Name,
+                        ["FontSize"] = cell.Font.Size,
+                        ["Bold"] = cell.Font.Bold,
+                        ["Italic"] = cell.Font.Italic,
+                        ["FontColor"] = cell.Font.Color,
+                        ["FillPattern"] = cell.Interior.Pattern,
+                        ["FillColor"] = cell.Interior.Color,
+                        ["HorizontalAlignment"] = cell.HorizontalAlignment
+                    };
+                    if (!_paintbrushFormats.Any(f => f.Values.SequenceEqual(format.Values)))
+                        _paintbrushFormats.Add(format);
+                }
+
+                // A new capture starts every range's apply cycle again at its first format.
+                foreach (string key in _formatCycleState.Keys.Where(k => k.EndsWith("_paint")).ToList())
+                    _formatCycleState.Remove(key);
             }
             catch (Exception ex)
             {
@@ -1597,7 +1681,7 @@ namespace Velrinex.Excel.Services
         }
 
         /// <summary>
-        /// Applies captured paintbrush formatting (placeholder)
+        /// Applies captured paintbrush formatting
         /// </summary>
         public void PaintbrushApply(Range range)
         {
@@ -1606,6 +1690,28 @@ namespace Velrinex.Excel.Services
 
             try
             {
+                // Nothing captured yet: GetNextCycleIndex must not get a cycle length of 0.
+                if (_paintbrushFormats.Count == 0)
+                    return;
+
+                string cycleKey = GetCycleKey(range) + "_paint";
+                int index = GetNextCycleIndex(cycleKey, _paintbrushFormats.Count);
+                Dictionary<string, object> format = _paintbrushFormats[index];
+
+                range.NumberFormat = format["NumberFormat"];
+                range.Font.Name = format["FontName"];
+                range.Font.Size = format["FontSize"];
+                range.Font.Bold = format["Bold"];
+                range.Font.Italic = format["Italic"];
+                range.Font.Color = format["FontColor"];
+                // A cell with no fill still reports a colour, so its pattern decides.
+                if (Convert.ToInt32(format["FillPattern"]) == (int)XlPattern.xlPatternNone)
+                    range.Interior.Pattern = XlPattern.xlPatternNone;
+                else
+                    range.Interior.Color = format["FillColor"];
+                range.HorizontalAlignment = format["HorizontalAlignment"];
+
+                UpdateCycleState(cycleKey, index);
             }
             catch (Exception ex)
             {
@@ -1677,7 +1783,7 @@ namespace Velrinex.Excel.Services
         }
 
         /// <summary>
-        /// Cycles through list formatting (placeholder)
+        /// Cycles through list formatting
         /// </summary>
         public void CycleList(Range range)
         {
@@ -1686,6 +1792,37 @@ namespace Velrinex.Excel.Services
 
             try
             {
+                // The prefix goes into the number format, so the cell values stay as they are:
+                // bullet, dash, numbered (1., 2., ... down the selection), then none. Empty cells
+                // are skipped and take no number.
+                string cycleKey = GetCycleKey(range) + "_list";
+                int index = GetNextCycleIndex(cycleKey, 4);
+
+                int number = 0;
+                foreach (Range cell in range.Cells)
+                {
+                    if (string.IsNullOrEmpty(Convert.ToString(cell.Value)))
+                        continue;
+
+                    switch (index)
+                    {
+                        case 0: // Bullet
+                            cell.NumberFormat = "\"\u2022 \"@";
+                            break;
+                        case 1: // Dash
+                            cell.NumberFormat = "\"\u2013 \"@";
+                            break;
+                        case 2: // Numbered
+                            number++;
+                            cell.NumberFormat = "\"" + number + ". \"@";
+                            break;
+                        case 3: // None
+                            cell.NumberFormat = "General";
+                            break;
+                    }
+                }
+
+                UpdateCycleState(cycleKey, index);
             }
             catch (Exception ex)
             {
@@ -1694,7 +1831,7 @@ namespace Velrinex.Excel.Services
         }
 
         /// <summary>
-        /// Toggles leader dots (placeholder)
+        /// Toggles leader dots
         /// </summary>
         public void ToggleLeaderDots(Range range)
         {
@@ -1703,6 +1840,10 @@ namespace Velrinex.Excel.Services
 
             try
             {
+                // "@*." repeats the dot after the text to the cell's edge. As in CycleCase, the first
+                // cell decides: when it has leader dots all cells lose them, otherwise all get them.
+                string firstFormat = Convert.ToString(range.Cells[1, 1].NumberFormat) ?? "";
+                range.NumberFormat = firstFormat.Contains("*.") ? "General" : "@*.";
             }
             catch (Exception ex)
             {
@@ -1711,7 +1852,7 @@ namespace Velrinex.Excel.Services
         }
 
         /// <summary>
-        /// Cycles footnote format (placeholder)
+        /// Cycles footnote format
         /// </summary>
         public void CycleFootnote(Range range)
         {
@@ -1720,6 +1861,16 @@ namespace Velrinex.Excel.Services
 
             try
             {
+                // Footnote numbers are superscripted and shown as 1, 1), (1) or 1. by the number
+                // format, so the cell keeps its number.
+                string[] footnoteFormats = { "0", "0\")\"", "\"(\"0\")\"", "0\".\"" };
+                string cycleKey = GetCycleKey(range) + "_footnote";
+                int index = GetNextCycleIndex(cycleKey, footnoteFormats.Length);
+
+                range.NumberFormat = footnoteFormats[index];
+                range.Font.Superscript = true;
+
+                UpdateCycleState(cycleKey, index);
             }
             catch (Exception ex)
             {
@@ -1728,7 +1879,7 @@ namespace Velrinex.Excel.Services
         }
 
         /// <summary>
-        /// Toggles footnote format (placeholder)
+        /// Toggles footnote format
         /// </summary>
         public void ToggleFootnote(Range range)
         {
@@ -1737,6 +1888,10 @@ namespace Velrinex.Excel.Services
 
             try
             {
+                // Superscript comes off only when every cell has it. A mixed selection reads null
+                // and gets it on all cells.
+                bool allSuperscript = range.Font.Superscript is bool superscript && superscript;
+                range.Font.Superscript = !allSuperscript;
             }
             catch (Exception ex)
             {
@@ -1745,7 +1900,7 @@ namespace Velrinex.Excel.Services
         }
 
         /// <summary>
-        /// Toggles sum bar styling (placeholder)
+        /// Toggles sum bar styling
         /// </summary>
         public void ToggleSumBar(Range range)
         {
@@ -1754,6 +1909,18 @@ namespace Velrinex.Excel.Services
 
             try
             {
+                // A sum bar is the thin line over the totals. It comes off only when the whole top
+                // edge has one; otherwise (none, or only some cells) it is drawn along the whole edge.
+                object lineStyle = range.Borders[XlBordersIndex.xlEdgeTop].LineStyle;
+                if (lineStyle != null && Convert.ToInt32(lineStyle) == (int)XlLineStyle.xlContinuous)
+                {
+                    range.Borders[XlBordersIndex.xlEdgeTop].LineStyle = XlLineStyle.xlLineStyleNone;
+                }
+                else
+                {
+                    range.Borders[XlBordersIndex.xlEdgeTop].LineStyle = XlLineStyle.xlContinuous;
+                    range.Borders[XlBordersIndex.xlEdgeTop].Weight = XlBorderWeight.xlThin;
+                }
             }
             catch (Exception ex)
             {
