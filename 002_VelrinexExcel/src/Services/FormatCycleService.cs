@@ -2346,7 +2346,7 @@ namespace Velrinex.Excel.Services
         #region New Format Cycling Methods
 
         /// <summary>
-        /// Cycles binary number formats (placeholder)
+        /// Cycles binary (flag) number formats: 1/0 shown as Yes/No, On/Off, True/False
         /// </summary>
         public void CycleBinaryFormat(Range range)
         {
@@ -2355,6 +2355,16 @@ namespace Velrinex.Excel.Services
 
             try
             {
+                string[] formats =
+                {
+                    "\"Yes\";\"Yes\";\"No\"",
+                    "\"On\";\"On\";\"Off\"",
+                    "\"True\";\"True\";\"False\""
+                };
+                string cycleKey = GetCycleKey(range) + "_bin";
+                int index = GetNextCycleIndex(cycleKey, formats.Length);
+                range.NumberFormat = formats[index];
+                UpdateCycleState(cycleKey, index);
             }
             catch (Exception ex)
             {
@@ -2363,7 +2373,7 @@ namespace Velrinex.Excel.Services
         }
 
         /// <summary>
-        /// Cycles ratio number formats (placeholder)
+        /// Cycles ratio number formats: 2.5 shown as 2.5:1, 2.50:1, 1:2.5
         /// </summary>
         public void CycleRatioFormat(Range range)
         {
@@ -2372,6 +2382,16 @@ namespace Velrinex.Excel.Services
 
             try
             {
+                string[] formats =
+                {
+                    "0.0\":1\"",
+                    "0.00\":1\"",
+                    "\"1:\"0.0"
+                };
+                string cycleKey = GetCycleKey(range) + "_ratio";
+                int index = GetNextCycleIndex(cycleKey, formats.Length);
+                range.NumberFormat = formats[index];
+                UpdateCycleState(cycleKey, index);
             }
             catch (Exception ex)
             {
