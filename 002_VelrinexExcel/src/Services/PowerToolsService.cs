@@ -1604,6 +1604,17 @@ namespace Velrinex.Excel.Services
 
             try
             {
+                // Each press moves the rows to the next listed height above the first row's current
+                // one; from the tallest (or a mixed selection, read as 0) it wraps to the first.
+                double[] heights = { 10, 15, 20, 30 };
+                object current = range.RowHeight;
+                double height = current == null ? 0 : Convert.ToDouble(current);
+                double next = heights[0];
+                foreach (double h in heights)
+                {
+                    if (h > height + 0.01) { next = h; break; }
+                }
+                range.EntireRow.RowHeight = next;
             }
             catch (Exception ex)
             {
@@ -1617,6 +1628,16 @@ namespace Velrinex.Excel.Services
 
             try
             {
+                // Same stepping as CycleRowHeight, over column widths (8.43 is Excel's default).
+                double[] widths = { 2, 8.43, 12, 20, 30 };
+                object current = range.ColumnWidth;
+                double width = current == null ? 0 : Convert.ToDouble(current);
+                double next = widths[0];
+                foreach (double w in widths)
+                {
+                    if (w > width + 0.01) { next = w; break; }
+                }
+                range.EntireColumn.ColumnWidth = next;
             }
             catch (Exception ex)
             {
@@ -1628,6 +1649,14 @@ namespace Velrinex.Excel.Services
         {
             try
             {
+                // dimension is "Rows" or "Columns"; 8 shows every outline level and 0 leaves the
+                // other dimension as it is.
+                Excel.Worksheet ws = _excelApp.ActiveSheet as Excel.Worksheet;
+                if (ws == null) return;
+                if (dimension == "Columns")
+                    ws.Outline.ShowLevels(0, 8);
+                else
+                    ws.Outline.ShowLevels(8, 0);
             }
             catch (Exception ex)
             {
@@ -1639,6 +1668,13 @@ namespace Velrinex.Excel.Services
         {
             try
             {
+                // Level 1 shows only the ungrouped rows or columns, hiding every group.
+                Excel.Worksheet ws = _excelApp.ActiveSheet as Excel.Worksheet;
+                if (ws == null) return;
+                if (dimension == "Columns")
+                    ws.Outline.ShowLevels(0, 1);
+                else
+                    ws.Outline.ShowLevels(1, 0);
             }
             catch (Exception ex)
             {
@@ -1650,6 +1686,39 @@ namespace Velrinex.Excel.Services
         {
             try
             {
+                // Each run of hidden, ungrouped rows (then columns) in the used range is grouped. The
+                // rows stay hidden, so the new group shows collapsed and can be opened again from
+                // the outline buttons.
+                Excel.Worksheet ws = _excelApp.ActiveSheet as Excel.Worksheet;
+                if (ws == null) return;
+                Excel.Range used = ws.UsedRange;
+                int lastRow = used.Row + used.Rows.Count - 1;
+                int lastCol = used.Column + used.Columns.Count - 1;
+
+                foreach (bool columns in new[] { false, true })
+                {
+                    int last = columns ? lastCol : lastRow;
+                    int runStart = 0;
+                    for (int i = 1; i <= last + 1; i++)
+                    {
+                        bool hiddenLine = false;
+                        if (i <= last)
+                        {
+                            Excel.Range line = columns ? (Excel.Range)ws.Columns[i] : (Excel.Range)ws.Rows[i];
+                            hiddenLine = (bool)line.Hidden && Convert.ToInt32(line.OutlineLevel) == 1;
+                        }
+                        if (hiddenLine && runStart == 0) runStart = i;
+                        if (!hiddenLine && runStart > 0)
+                        {
+                            Excel.Range run = columns
+                                ? ws.Range[ws.Cells[1, runStart], ws.Cells[1, i - 1]].EntireColumn
+                                : ws.Range[ws.Cells[runStart, 1], ws.Cells[i - 1, 1]].EntireRow;
+                            run.Group();
+                            run.Hidden = true;
+                            runStart = 0;
+                        }
+                    }
+                }
             }
             catch (Exception ex)
             {
@@ -1657,12 +1726,32 @@ namespace Velrinex.Excel.Services
             }
         }
 
+        // Captured by CopyRowColumnInfo for PasteRowColumnInfo: { size, hidden, outline level } per line.
+        private List<object[]> _copiedRowInfo;
+        private List<object[]> _copiedColumnInfo;
+
         public void CopyRowColumnInfo(Excel.Range range)
         {
             if (range == null) return;
 
             try
             {
+                // Captures height, hidden state and outline level of each row, and width, hidden
+                // state and outline level of each column. Whole columns keep no row list and whole
+                // rows no column list: a million lines would be read over COM.
+                Excel.Worksheet ws = range.Worksheet;
+                _copiedRowInfo = new List<object[]>();
+                _copiedColumnInfo = new List<object[]>();
+                if (range.Rows.Count < ws.Rows.Count)
+                {
+                    foreach (Excel.Range row in range.Rows)
+                        _copiedRowInfo.Add(new object[] { row.RowHeight, row.EntireRow.Hidden, row.EntireRow.OutlineLevel });
+                }
+                if (range.Columns.Count < ws.Columns.Count)
+                {
+                    foreach (Excel.Range col in range.Columns)
+                        _copiedColumnInfo.Add(new object[] { col.ColumnWidth, col.EntireColumn.Hidden, col.EntireColumn.OutlineLevel });
+                }
             }
             catch (Exception ex)
             {
@@ -1676,6 +1765,35 @@ namespace Velrinex.Excel.Services
 
             try
             {
+                // The captured rows (columns) are laid over the selection in turn, repeating when the
+                // selection is longer, as pasting formats does.
+                if (_copiedRowInfo == null) return;
+                Excel.Worksheet ws = range.Worksheet;
+                if (_copiedRowInfo.Count > 0 && range.Rows.Count < ws.Rows.Count)
+                {
+                    int i = 0;
+                    foreach (Excel.Range row in range.Rows)
+                    {
+                        object[] info = _copiedRowInfo[i++ % _copiedRowInfo.Count];
+                        Excel.Range line = row.EntireRow;
+                        // A hidden row reads 0 high, so its height is left as it is.
+                        if (!(bool)info[1]) line.RowHeight = info[0];
+                        line.OutlineLevel = info[2];
+                        line.Hidden = info[1];
+                    }
+                }
+                if (_copiedColumnInfo.Count > 0 && range.Columns.Count < ws.Columns.Count)
+                {
+                    int i = 0;
+                    foreach (Excel.Range col in range.Columns)
+                    {
+                        object[] info = _copiedColumnInfo[i++ % _copiedColumnInfo.Count];
+                        Excel.Range line = col.EntireColumn;
+                        line.ColumnWidth = info[0];
+                        line.OutlineLevel = info[2];
+                        line.Hidden = info[1];
+                    }
+                }
             }
             catch (Exception ex)
             {
@@ -1719,6 +1837,25 @@ namespace Velrinex.Excel.Services
         {
             try
             {
+                // Asks for the new name (starting from the current one) and saves under it; the
+                // open workbook becomes the new file, as with QuickSaveUp. Cancel returns false.
+                Excel.Workbook wb = _excelApp.ActiveWorkbook;
+                if (wb == null) return;
+                object fileName = _excelApp.GetSaveAsFilename(wb.FullName);
+                if (!(fileName is string path)) return;
+                wb.SaveAs(
+                    path,
+                    Type.Missing,
+                    Type.Missing,
+                    Type.Missing,
+                    Type.Missing,
+                    Type.Missing,
+                    Excel.XlSaveAsAccessMode.xlNoChange,
+                    Type.Missing,
+                    Type.Missing,
+                    Type.Missing,
+                    Type.Missing,
+                    Type.Missing);
             }
             catch (Exception ex)
             {
@@ -1730,6 +1867,13 @@ namespace Velrinex.Excel.Services
         {
             try
             {
+                // Closes the active workbook and opens its file again, dropping what was not saved
+                // (Excel asks to save first). A workbook never saved has no file and stays open.
+                Excel.Workbook wb = _excelApp.ActiveWorkbook;
+                if (wb == null || string.IsNullOrEmpty(wb.Path)) return;
+                string path = wb.FullName;
+                wb.Close();
+                _excelApp.Workbooks.Open(path);
             }
             catch (Exception ex)
             {

@@ -39,7 +39,7 @@ namespace Microsoft.Office.Interop.Excel
             _name = name;
             PageSetup = new PageSetup();
             Tab = new Tab();
-            Outline = new Outline();
+            Outline = new Outline(this);
         }
 
         internal Workbook Workbook { get; }
@@ -407,8 +407,8 @@ namespace Microsoft.Office.Interop.Excel
         public dynamic ColorIndex { get; set; } = (int)XlColorIndex.xlColorIndexNone;
     }
 
-    /// <summary>Outline levels of a sheet: ShowLevels is remembered.</summary>
-    public class Outline
+    /// <summary>Outline levels of a sheet: ShowLevels is remembered and shows or hides the grouped rows and columns.</summary>
+    public partial class Outline
     {
         public int RowLevels { get; private set; }
         public int ColumnLevels { get; private set; }
@@ -416,6 +416,8 @@ namespace Microsoft.Office.Interop.Excel
         {
             if (!A1.IsMissing(RowLevels)) this.RowLevels = Convert.ToInt32(RowLevels);
             if (!A1.IsMissing(ColumnLevels)) this.ColumnLevels = Convert.ToInt32(ColumnLevels);
+            if (!A1.IsMissing(RowLevels)) Show(false, this.RowLevels);
+            if (!A1.IsMissing(ColumnLevels)) Show(true, this.ColumnLevels);
             return true;
         }
     }
