@@ -7,9 +7,6 @@ namespace Velrinex.Excel.Ribbon
 
     public partial class ExcelRibbon
     {
-        /// <summary>The chart whose frame is selected or activated, or null.</summary>
-        private static Excel.Chart ActiveChart => App?.ActiveChart;
-
         /// <summary>Inserts a chart of the given type over the selected range (sample data when there is none).</summary>
         private void QuickChart(string chartType)
         {
@@ -36,37 +33,37 @@ namespace Velrinex.Excel.Ribbon
         /// <summary>Adds an average/median/custom line to the active chart.</summary>
         public void AddStatisticsLine_Click(IRibbonControl control)
         {
-            try { Charts.AddStatisticsLine(ActiveChart); } catch (Exception) { }
+            try { Charts.AddStatisticsLine(App?.ActiveChart); } catch (Exception) { }
         }
 
         /// <summary>Adds a shaded target band to the active chart.</summary>
         public void AddTargetBand_Click(IRibbonControl control)
         {
-            try { Charts.AddTargetBand(ActiveChart); } catch (Exception) { }
+            try { Charts.AddTargetBand(App?.ActiveChart); } catch (Exception) { }
         }
 
         /// <summary>Adds a growth arrow between two points of the active chart.</summary>
         public void AddGrowthArrow_Click(IRibbonControl control)
         {
-            try { Charts.AddGrowthArrow(ActiveChart); } catch (Exception) { }
+            try { Charts.AddGrowthArrow(App?.ActiveChart); } catch (Exception) { }
         }
 
         /// <summary>Runs the smart plot order over the active chart's series.</summary>
         public void SmartPlotOrder_Click(IRibbonControl control)
         {
-            try { Charts.SmartPlotOrder(ActiveChart); } catch (Exception) { }
+            try { Charts.SmartPlotOrder(App?.ActiveChart); } catch (Exception) { }
         }
 
         /// <summary>Opens the data-label mover for the active chart.</summary>
         public void MoveDataLabels_Click(IRibbonControl control)
         {
-            try { Charts.MoveDataLabels(ActiveChart); } catch (Exception) { }
+            try { Charts.MoveDataLabels(App?.ActiveChart); } catch (Exception) { }
         }
 
         /// <summary>Resizes the active chart to a preset size.</summary>
         private void ChartSize(string sizeName)
         {
-            try { Charts.ApplyStandardSize(ActiveChart, sizeName); } catch (Exception) { }
+            try { Charts.ApplyStandardSize(App?.ActiveChart, sizeName); } catch (Exception) { }
         }
 
         /// <summary>Small preset size.</summary>
