@@ -412,6 +412,58 @@ namespace Velrinex.Excel.Services
         }
 
         /// <summary>
+        /// Key-inputs driver map: shade every input (hardcoded number) by how many formula cells it
+        /// drives, using the reach of <see cref="Metric"/> (direct counts when the model is too large
+        /// or circular), so the inputs the model hangs on stand out.
+        /// </summary>
+        public void ShowKeyInputsDriver(IVizProgress progress = null)
+        {
+            ClearVisualization();
+            List<Excel.Worksheet> sheets = ScopeSheets();
+            HashSet<CellKey> formulaCells;
+            Dictionary<CellKey, int> directCounts = ComputeDirectCounts(sheets, progress, out formulaCells);
+            if (Cancelled(progress)) return;
+            string note;
+            Dictionary<CellKey, long> influence = TryComputeReach(sheets, formulaCells, progress, out note)
+                ?? directCounts.ToDictionary(kv => kv.Key, kv => (long)kv.Value);
+
+            var fast = BeginFast();
+            try
+            {
+                var inputs = new Dictionary<CellKey, long>();
+                foreach (Excel.Worksheet ws in sheets)
+                {
+                    if (Cancelled(progress)) break;
+                    SheetGrid grid = ReadSheet(ws, needValue: true, needR1C1: false, needFmt: false);
+                    if (grid == null || grid.Formula == null || grid.Value == null) continue;
+                    for (int r = 1; r <= grid.Rows; r++)
+                        for (int c = 1; c <= grid.Cols; c++)
+                        {
+                            string f = grid.Formula[r, c] as string;
+                            if ((!string.IsNullOrEmpty(f) && f[0] == '=') || !(grid.Value[r, c] is double)) continue;
+                            var key = new CellKey(ws.Name, grid.StartRow + r - 1, grid.StartCol + c - 1);
+                            long n;
+                            if (influence.TryGetValue(key, out n) && n > 0) inputs[key] = n;
+                        }
+                }
+
+                long p95 = Percentile(inputs.Values, 0.95);
+                foreach (Excel.Worksheet ws in sheets)
+                {
+                    var byColor = new Dictionary<int, List<string>>();
+                    foreach (var kv in inputs)
+                        if (kv.Key.Sheet == ws.Name) AddAddr(byColor, ColorToOle(HeatBucket(kv.Value, p95)), A1(kv.Key.Row, kv.Key.Col));
+                    ApplyToSheet(ws, byColor);
+                }
+
+                SetLegend("Key Inputs Driver",
+                    (HeatColor(0.18), "Input drives few cells"), (HeatColor(0.55), "Input drives some cells"), (HeatColor(1.0), "Key input — drives the most"));
+                SetStatus(string.Format("Key Inputs Driver: {0:N0} inputs shaded by the cells they drive.", inputs.Count) + note);
+            }
+            finally { EndFast(fast); }
+        }
+
+        /// <summary>
         /// Show how the selected formulas relate to each other, as understood by the eye:
         /// each formula cell gets a fill pattern by how its relative formula continues — a HORIZONTAL line
         /// means the same formula continues across the row, a VERTICAL line means it continues down the

@@ -7,7 +7,7 @@ using System.Linq;
 namespace Microsoft.Office.Interop.Excel
 {
     /// <summary>The worksheet interface the code casts to.</summary>
-    public interface _Worksheet
+    public partial interface _Worksheet
     {
         RangeIndexer Range { get; }
         dynamic ChartObjects(object Index = null);
