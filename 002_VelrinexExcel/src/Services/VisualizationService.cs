@@ -447,12 +447,14 @@ namespace Velrinex.Excel.Services
                         }
                 }
 
-                long p95 = Percentile(inputs.Values, 0.95);
+                // Scaled to the strongest input rather than a percentile: the few inputs at the top
+                // are the ones to show apart.
+                long cap = inputs.Count == 0 ? 1 : inputs.Values.Max();
                 foreach (Excel.Worksheet ws in sheets)
                 {
                     var byColor = new Dictionary<int, List<string>>();
                     foreach (var kv in inputs)
-                        if (kv.Key.Sheet == ws.Name) AddAddr(byColor, ColorToOle(HeatBucket(kv.Value, p95)), A1(kv.Key.Row, kv.Key.Col));
+                        if (kv.Key.Sheet == ws.Name) AddAddr(byColor, ColorToOle(HeatBucket(kv.Value, cap)), A1(kv.Key.Row, kv.Key.Col));
                     ApplyToSheet(ws, byColor);
                 }
 
