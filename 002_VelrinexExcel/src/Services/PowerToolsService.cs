@@ -443,6 +443,24 @@ namespace Velrinex.Excel.Services
 
             try
             {
+                foreach (Excel.Range cell in range.Cells)
+                {
+                    // Only text constants are cleaned: formulas, numbers, dates and empty cells
+                    // are left alone.
+                    object hasFormulaObj = cell.HasFormula;
+                    if (hasFormulaObj is bool && (bool)hasFormulaObj) continue;
+                    string text = cell.Value as string;
+                    if (string.IsNullOrEmpty(text)) continue;
+
+                    // As CLEAN then TRIM do: control characters are removed, runs of spaces
+                    // become one and the ends are trimmed. A cell is written only when it changed.
+                    string cleaned = System.Text.RegularExpressions.Regex.Replace(text, @"[\x00-\x1F\x7F]", "");
+                    cleaned = System.Text.RegularExpressions.Regex.Replace(cleaned, " {2,}", " ").Trim(' ');
+                    if (cleaned != text)
+                    {
+                        cell.Value = cleaned;
+                    }
+                }
             }
             catch (Exception ex)
             {
@@ -589,6 +607,52 @@ namespace Velrinex.Excel.Services
 
             try
             {
+                var pattern = new System.Text.RegularExpressions.Regex(
+                    @"^=\s*TRANSPOSE\((.+)\)$",
+                    System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+
+                foreach (Excel.Range cell in range.Cells)
+                {
+                    // A converted array no longer holds TRANSPOSE, so each array in the selection
+                    // is converted once, whichever of its cells comes first.
+                    string formula = cell.Formula as string;
+                    if (string.IsNullOrEmpty(formula)) continue;
+                    var m = pattern.Match(formula);
+                    if (!m.Success) continue;
+
+                    // An array formula's block starts at its top-left cell. A single-cell
+                    // TRANSPOSE (a spilling one) starts at the cell itself.
+                    object hasArrayObj = cell.HasArray;
+                    bool isArray = hasArrayObj is bool && (bool)hasArrayObj;
+                    Excel.Range block = isArray ? cell.CurrentArray : cell;
+                    Excel.Range anchor = (Excel.Range)block.Cells[1, 1];
+                    Excel.Worksheet ws = anchor.Worksheet;
+
+                    Excel.Range source = _excelApp.Range[m.Groups[1].Value.Trim()];
+                    int rows = source.Columns.Count;
+                    int cols = source.Rows.Count;
+
+                    // Links to another sheet carry its name.
+                    string prefix = "";
+                    if (source.Worksheet.Name != ws.Name)
+                    {
+                        prefix = "'" + source.Worksheet.Name.Replace("'", "''") + "'!";
+                    }
+
+                    // The cell at (r, c) of the transposed block shows source cell (c, r).
+                    var links = new object[rows, cols];
+                    for (int r = 1; r <= rows; r++)
+                        for (int c = 1; c <= cols; c++)
+                            links[r - 1, c - 1] = "=" + prefix + ((Excel.Range)source.Cells[c, r]).get_Address(false, false, Excel.XlReferenceStyle.xlA1);
+
+                    // Part of an array cannot be changed, so the whole array is cleared first.
+                    if (isArray)
+                    {
+                        block.ClearContents();
+                    }
+                    Excel.Range target = ws.Range[anchor, anchor.Cells[rows, cols]];
+                    target.Formula = links;
+                }
             }
             catch (Exception ex)
             {
@@ -1037,6 +1101,10 @@ namespace Velrinex.Excel.Services
         {
             try
             {
+                Excel.Workbook wb = _excelApp.ActiveWorkbook;
+                if (wb == null) return;
+                // The same per-sheet setting Prepare to Share turns off.
+                new PrepareToShareService(_excelApp).HidePageBreaks(wb);
             }
             catch (Exception ex)
             {

@@ -427,7 +427,7 @@ namespace Velrinex.Excel.Services
             return count > 0 ? $"Reset print areas on {count} sheets" : null;
         }
 
-        private string HidePageBreaks(Workbook wb)
+        internal string HidePageBreaks(Workbook wb)
         {
             foreach (Worksheet ws in wb.Worksheets)
             {
