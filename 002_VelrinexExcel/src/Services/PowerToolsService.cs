@@ -131,16 +131,13 @@ namespace Velrinex.Excel.Services
                         if (formula != null && formula.StartsWith("="))
                         {
                             // It's a formula, update the reference
-                            if (formula.StartsWith("=-"))
+                            // Only a whole negated group "=-(X)" is unwrapped to "=X". A leading
+                            // minus that covers one term ("=-A1+B1") or a leading group
+                            // ("=(A1)*2") is wrapped like any other formula.
+                            if (formula.StartsWith("=-(") && IsSingleOuterParenGroup(formula.Substring(2)))
                             {
                                 // Remove negative sign
-                                cell.Formula = "=" + formula.Substring(2);
-                            }
-                            else if (formula.StartsWith("=("))
-                            {
-                                // Unwrap parentheses
-                                string inner = formula.Substring(2, formula.Length - 3);
-                                cell.Formula = "=" + inner;
+                                cell.Formula = "=" + formula.Substring(3, formula.Length - 4);
                             }
                             else
                             {

@@ -186,6 +186,30 @@ namespace Velrinex.Tests
             }
         }
 
+        // FlipSign negates every formula: a whole negated group is unwrapped, anything else is
+        // wrapped, whatever it starts with.
+        [Fact]
+        public void FlipSign_NegatesEveryFormulaShape()
+        {
+            using (var host = new ExcelAddInHost())
+            {
+                host.Sheet.Range["A1"].Formula = "=-(C1+D1)";
+                host.Sheet.Range["A2"].Formula = "=(C1+D1)*2";
+                host.Sheet.Range["A3"].Formula = "=-C1+D1";
+                host.Sheet.Range["A4"].Formula = "=(C1)";
+                host.Sheet.Range["A5"].Value = 7;
+                host.Select("A1:A5");
+
+                host.AddIn.FlipSign_Click(null);
+
+                Assert.Equal("=C1+D1", host.Sheet.Range["A1"].Formula);
+                Assert.Equal("=-((C1+D1)*2)", host.Sheet.Range["A2"].Formula);
+                Assert.Equal("=-(-C1+D1)", host.Sheet.Range["A3"].Formula);
+                Assert.Equal("=-((C1))", host.Sheet.Range["A4"].Formula);
+                Assert.Equal(-7.0, host.Sheet.Range["A5"].Value);
+            }
+        }
+
         private static string ActiveCell(ExcelAddInHost host)
         {
             Excel.Range cell = host.App.ActiveCell;
