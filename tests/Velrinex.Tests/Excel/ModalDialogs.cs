@@ -24,6 +24,8 @@ namespace Velrinex.Tests
         /// </summary>
         public ModalDialogs(Func<Form, DialogResult?> answer)
         {
+            // Forms already open (a legend left by an earlier job) are not this job's dialogs.
+            _seen.UnionWith(Application.OpenForms.Cast<Form>());
             _timer.Tick += (s, e) =>
             {
                 foreach (var form in Application.OpenForms.Cast<Form>().Where(f => f.Visible && _seen.Add(f)).ToList())
