@@ -8,8 +8,9 @@ using HarmonyLib;
 namespace Microsoft.Office
 {
     /// <summary>
-    /// Makes Marshal.ReleaseComObject/FinalReleaseComObject answer 0 for stand-in objects and
-    /// Marshal.GetActiveObject return the running stand-in application (Mono implements neither).
+    /// Makes Marshal.ReleaseComObject/FinalReleaseComObject answer 0 for stand-in objects,
+    /// Marshal.GetActiveObject return the running stand-in application, and
+    /// AxHost.GetIPictureDispFromPicture wrap an image as an OLE picture (Mono implements none).
     /// Call Install() once at start.
     /// </summary>
     public static class ComRuntime
@@ -32,6 +33,8 @@ namespace Microsoft.Office
                     prefix: new HarmonyMethod(self.GetMethod(nameof(ReleasePrefix), BindingFlags.NonPublic | BindingFlags.Static)));
                 harmony.Patch(typeof(Marshal).GetMethod(nameof(Marshal.GetActiveObject), new[] { typeof(string) }),
                     prefix: new HarmonyMethod(self.GetMethod(nameof(GetActiveObjectPrefix), BindingFlags.NonPublic | BindingFlags.Static)));
+                harmony.Patch(typeof(System.Windows.Forms.AxHost).GetMethod("GetIPictureDispFromPicture", BindingFlags.NonPublic | BindingFlags.Static),
+                    prefix: new HarmonyMethod(self.GetMethod(nameof(PictureDispPrefix), BindingFlags.NonPublic | BindingFlags.Static)));
                 _installed = true;
             }
         }
@@ -70,6 +73,12 @@ namespace Microsoft.Office
             return false;
         }
 
+        private static bool PictureDispPrefix(System.Drawing.Image image, ref object __result)
+        {
+            __result = image == null ? null : new StandInPicture(image);
+            return false;
+        }
+
         private static bool GetActiveObjectPrefix(string progID, ref object __result)
         {
             var app = GetRunning(progID ?? "");
@@ -78,5 +87,21 @@ namespace Microsoft.Office
             __result = app;
             return false;
         }
+    }
+
+    /// <summary>An OLE picture over an image, as Office receives ribbon images.</summary>
+    public class StandInPicture : stdole.IPictureDisp
+    {
+        public StandInPicture(System.Drawing.Image image) { Image = image; }
+
+        /// <summary>The picture's image.</summary>
+        public System.Drawing.Image Image { get; }
+
+        public int Handle => 0;
+        public int hPal { get; set; }
+        public short Type => 1;
+        public int Width => Image.Width;
+        public int Height => Image.Height;
+        public void Render(int hdc, int x, int y, int cx, int cy, int xSrc, int ySrc, int cxSrc, int cySrc, IntPtr prcWBounds) { }
     }
 }

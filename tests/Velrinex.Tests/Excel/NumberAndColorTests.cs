@@ -53,6 +53,8 @@ namespace Velrinex.Tests
                 Assert.Equal(BlueOle, (double)host.Sheet.Range["A1"].Interior.Color);
                 Assert.Equal(BlueOle, (double)host.Sheet.Range["B1"].Interior.Color);
                 Assert.Equal("Applies the last fill colour picked: Blue (#0000FF).", host.AddIn.GetDynamicSupertip(new Control("FillColorMain")));
+                var swatch = (System.Drawing.Bitmap)((Microsoft.Office.StandInPicture)host.AddIn.FillColorImage_Get(new Control("FillColorMain"))).Image;
+                Assert.Equal(System.Drawing.Color.FromArgb(0, 0, 255).ToArgb(), swatch.GetPixel(8, 8).ToArgb());
             }
         }
 
