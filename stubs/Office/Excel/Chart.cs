@@ -19,7 +19,7 @@ namespace Microsoft.Office.Interop.Excel
 
     /// <summary>A chart: series, axes, title, legend, chart and plot area, and shapes drawn on it.</summary>
     [JsonObject(MemberSerialization.OptIn)]
-    public class Chart : _Chart
+    public partial class Chart : _Chart
     {
         internal ChartObject Host;
 
