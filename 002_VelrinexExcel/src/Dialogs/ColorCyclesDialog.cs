@@ -41,7 +41,7 @@ namespace Velrinex.Excel.Dialogs
                 };
                 Controls.Add(_boxes[i]);
             }
-            Controls.Add(new Label { Text = "One #RRGGBB a line; leave a list empty for the built-in cycle.", Location = new Point(12, 240), AutoSize = true });
+            Controls.Add(new Label { Text = "One #RRGGBB (or NOFILL) a line; an empty list uses the built-in cycle.", Location = new Point(12, 240), AutoSize = true });
 
             var ok = new Button { Text = "OK", DialogResult = DialogResult.OK, Location = new Point(206, 274), Size = new Size(75, 25) };
             var cancel = new Button { Text = "Cancel", DialogResult = DialogResult.Cancel, Location = new Point(287, 274), Size = new Size(75, 25) };
