@@ -136,6 +136,42 @@ namespace Velrinex.Tests
         }
 
         [Fact]
+        public void ColorPalette_ImportReplacesPaletteWithTheWorkbooksDistinctFills()
+        {
+            using (var host = new ExcelAddInHost())
+            using (var dialogs = new ModalDialogs(f =>
+            {
+                if (f.Text != "Color Palette Manager") return DialogResult.Yes;
+                // Clicked outside the timer's tick, so the tick can answer the message box it shows.
+                f.BeginInvoke(new Action(() =>
+                {
+                    Controls(f).OfType<Button>().First(b => b.Text == "Import Excel Colors").PerformClick();
+                    f.DialogResult = DialogResult.OK;
+                }));
+                return null;
+            }))
+            {
+                host.Sheet.Range["A1:B1"].Interior.Color = 0x0000FF;
+                host.Sheet.Range["C3"].Interior.Color = 0x800000;
+                host.Sheet.Range["D4"].Value2 = "no fill";
+
+                host.AddIn.ColorPalette_Click(null);
+
+                Assert.Contains(dialogs.Shown, s => s.Contains("Found 2 colors"));
+                Assert.Equal(new[] { "#FF0000", "#000080" }, host.AddIn.ColorPalette.CurrentPalette.Colors.Select(c => c.Color));
+            }
+        }
+
+        private static System.Collections.Generic.IEnumerable<Control> Controls(Control parent)
+        {
+            foreach (Control child in parent.Controls)
+            {
+                yield return child;
+                foreach (var grandChild in Controls(child)) yield return grandChild;
+            }
+        }
+
+        [Fact]
         public void ColorCycles_OkSavesTheFillCycleTheServiceApplies_CancelSavesNothing()
         {
             using (var host = new ExcelAddInHost())
