@@ -1,5 +1,7 @@
 using System;
+using System.IO;
 using Extensibility;
+using Velrinex.Core.Settings;
 using Velrinex.Excel;
 
 namespace Velrinex.Tests
@@ -8,7 +10,7 @@ namespace Velrinex.Tests
 
     /// <summary>
     /// Starts the Excel add-in on the stand-in as Excel does (OnConnection, then GetCustomUI and
-    /// the ribbon's onLoad) over a new workbook, and unloads it when disposed.
+    /// the ribbon's onLoad) over a new workbook and fresh settings, and unloads it when disposed.
     /// </summary>
     internal sealed class ExcelAddInHost : IDisposable
     {
@@ -20,6 +22,10 @@ namespace Velrinex.Tests
         public ExcelAddInHost()
         {
             Microsoft.Office.ComRuntime.Install();
+            var settingsFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Velrinex", "settings.json");
+            if (File.Exists(settingsFile))
+                File.Delete(settingsFile);
+            SettingsManager.Instance.Load();
             App = new Excel.Application();
             Workbook = App.Workbooks.Add();
             AddIn = new ThisAddIn();
