@@ -312,27 +312,11 @@ namespace Microsoft.Office.Interop.Excel
     }
 
     /// <summary>The legend entries.</summary>
-    public class LegendEntries : IEnumerable
+    public class LegendEntries : OneBasedList<LegendEntry>
     {
-        private readonly List<LegendEntry> _items;
-
-        internal LegendEntries(List<LegendEntry> items)
+        internal LegendEntries(List<LegendEntry> items) : base(items, "LegendEntries")
         {
-            _items = items;
         }
-
-        /// <summary>Number of entries.</summary>
-        public int Count => _items.Count;
-
-        /// <summary>An entry by 1-based index.</summary>
-        public LegendEntry Item(int Index)
-        {
-            if (Index < 1 || Index > _items.Count) throw new COMException("Unable to get the Item property of the LegendEntries class");
-            return _items[Index - 1];
-        }
-
-        /// <summary>Enumerates the entries.</summary>
-        public IEnumerator GetEnumerator() => _items.GetEnumerator();
     }
 
     /// <summary>The legend entry of one series.</summary>
@@ -372,27 +356,11 @@ namespace Microsoft.Office.Interop.Excel
     }
 
     /// <summary>The chart groups.</summary>
-    public class ChartGroups : IEnumerable
+    public class ChartGroups : OneBasedList<ChartGroup>
     {
-        private readonly List<ChartGroup> _items;
-
-        internal ChartGroups(List<ChartGroup> items)
+        internal ChartGroups(List<ChartGroup> items) : base(items, "ChartGroups")
         {
-            _items = items;
         }
-
-        /// <summary>Number of groups.</summary>
-        public int Count => _items.Count;
-
-        /// <summary>A group by 1-based index.</summary>
-        public ChartGroup Item(int Index)
-        {
-            if (Index < 1 || Index > _items.Count) throw new COMException("Unable to get the Item property of the ChartGroups class");
-            return _items[Index - 1];
-        }
-
-        /// <summary>Enumerates the groups.</summary>
-        public IEnumerator GetEnumerator() => _items.GetEnumerator();
     }
 
     /// <summary>The axes of a chart.</summary>

@@ -107,4 +107,30 @@ namespace Microsoft.Office.Interop.Excel
             => StandInClipboard.Kind != ClipboardKind.Object ? null
                 : StandInClipboard.Source is ChartObject co ? co.Chart : StandInClipboard.Source as Chart;
     }
+
+    /// <summary>A chart collection read by 1-based index (Points, LegendEntries, ChartGroups).</summary>
+    public abstract class OneBasedList<T> : IEnumerable
+    {
+        private readonly List<T> _items;
+        private readonly string _className;
+
+        internal OneBasedList(List<T> items, string className)
+        {
+            _items = items;
+            _className = className;
+        }
+
+        /// <summary>Number of items.</summary>
+        public int Count => _items.Count;
+
+        /// <summary>An item by 1-based index.</summary>
+        public T Item(int Index)
+        {
+            if (Index < 1 || Index > _items.Count) throw new System.Runtime.InteropServices.COMException("Unable to get the Item property of the " + _className + " class");
+            return _items[Index - 1];
+        }
+
+        /// <summary>Enumerates the items.</summary>
+        public IEnumerator GetEnumerator() => _items.GetEnumerator();
+    }
 }

@@ -284,27 +284,11 @@ namespace Microsoft.Office.Interop.Excel
     }
 
     /// <summary>The points of a series.</summary>
-    public class Points : IEnumerable
+    public class Points : OneBasedList<Point>
     {
-        private readonly List<Point> _items;
-
-        internal Points(List<Point> items)
+        internal Points(List<Point> items) : base(items, "Points")
         {
-            _items = items;
         }
-
-        /// <summary>Number of points.</summary>
-        public int Count => _items.Count;
-
-        /// <summary>A point by 1-based index.</summary>
-        public Point Item(int Index)
-        {
-            if (Index < 1 || Index > _items.Count) throw new COMException("Unable to get the Item property of the Points class");
-            return _items[Index - 1];
-        }
-
-        /// <summary>Enumerates the points.</summary>
-        public IEnumerator GetEnumerator() => _items.GetEnumerator();
     }
 
     /// <summary>Label settings shared by a series' data labels.</summary>
