@@ -96,6 +96,9 @@ namespace Velrinex.Tests
 
                 host.AddIn.AutoTracePrecedents_Click(null);
                 Assert.Equal(new[] { "A1->B1" }, host.Sheet.TraceArrows);
+                host.Select("C1");
+                Assert.Equal(new[] { "B1->C1" }, host.Sheet.TraceArrows);
+                host.Select("B1");
                 host.AddIn.AutoTraceDependents_Click(null);
                 Assert.Equal(new[] { "A1->B1", "B1->C1" }, host.Sheet.TraceArrows);
 

@@ -31,6 +31,24 @@ namespace Velrinex.Tests
         }
 
         [Fact]
+        public void SavingAWorkbook_FirstRestoresTheFillsAVisualizationPainted()
+        {
+            using (var host = new ExcelAddInHost())
+            using (new ModalDialogs(f => null))
+            {
+                host.Sheet.Range["A1"].Value2 = 5.0;
+                host.Sheet.Range["B1"].Formula = "=A1*2";
+                host.Select("A1");
+                host.AddIn.VizDependencyDirect_Click(null);
+                Assert.NotEqual(-4142, (int)host.Sheet.Range["A1"].Interior.ColorIndex);
+
+                host.Workbook.SaveAs(System.IO.Path.Combine(System.IO.Path.GetTempPath(), System.Guid.NewGuid() + ".xlsx"));
+
+                Assert.Equal(-4142, (int)host.Sheet.Range["A1"].Interior.ColorIndex);
+            }
+        }
+
+        [Fact]
         public void License_KeyIsRefusedWhenTheServerCannotBeReached()
         {
             using (var host = new ExcelAddInHost())
